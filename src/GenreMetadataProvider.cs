@@ -70,7 +70,8 @@ sealed class GenreMetadataProvider
         try
         {
             var thread = new Thread(Worker) { IsBackground = true, Name = "Genre metadata" };
-            thread.SetApartmentState(ApartmentState.MTA);
+            // Apartments exist only on Windows; elsewhere setting one throws.
+            if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.MTA);
             thread.Start();
         }
         catch { Clear("unavailable"); SetMeta("error"); }

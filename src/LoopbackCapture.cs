@@ -424,6 +424,30 @@ namespace LoopbackCapture
             return bpm;
         }
 
+        public double EstimateTempo()
+        {
+            // The tempo is the lag with the strongest autocorrelation of the onset novelty, over
+            // the lags for 70-145 BPM at 100 hops a second. It is 0 until 4 seconds are stored.
+            if (rhythmCount < ShortHops) {
+                return 0.0;
+            }
+            double best = 0.0;
+            double bestBpm = 0.0;
+            for (int lag = (int)Math.Ceiling(6000.0 / 145.0); lag <= (int)(6000.0 / 70.0); lag++) {
+                double sum = 0.0;
+                for (int i = lag; i < rhythmCount; i++) {
+                    int index = rhythmHead - rhythmCount + i + RhythmHops;
+                    sum += rhythm[index % RhythmHops] * rhythm[(index - lag) % RhythmHops];
+                }
+                sum /= rhythmCount - lag;
+                if (sum > best) {
+                    best = sum;
+                    bestBpm = 6000.0 / lag;
+                }
+            }
+            return bestBpm;
+        }
+
         public void AddSample(float value)
         {
             // NaN or infinite samples are stored as silence, so they cannot spread into the FFT or
