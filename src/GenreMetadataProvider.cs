@@ -23,6 +23,9 @@ sealed class GenreMetadataProvider
     /// </summary>
     const long PositiveCacheMs = 86_400_000, NegativeCacheMs = 300_000;
     const int CacheLimit = 512;
+    // The lookups' base addresses; ITUNES_URL and DEEZER_URL point them elsewhere.
+    static string ItunesUrl => Environment.GetEnvironmentVariable("ITUNES_URL") ?? "https://itunes.apple.com";
+    static string DeezerUrl => Environment.GetEnvironmentVariable("DEEZER_URL") ?? "https://api.deezer.com";
 
     readonly Dictionary<string, CacheEntry> cache = new(StringComparer.Ordinal);
     static readonly Dictionary<string,string> GenreMap = new(StringComparer.OrdinalIgnoreCase)
@@ -268,7 +271,7 @@ sealed class GenreMetadataProvider
     {
         try
         {
-            var url = "https://itunes.apple.com/search?term=" + Uri.EscapeDataString(artist + " " + title)
+            var url = ItunesUrl + "/search?term=" + Uri.EscapeDataString(artist + " " + title)
                       + "&entity=song&limit=5&country=IT";
             var (genre, detail) = MatchResponse(Http.Client.GetStringAsync(url).GetAwaiter().GetResult(), artist, title);
             return genre is null ? (null, null, "no-match", "nessun match iTunes (artista/titolo non corrispondenti o genere non mappato)")
@@ -281,11 +284,11 @@ sealed class GenreMetadataProvider
     {
         try
         {
-            var searchUrl = "https://api.deezer.com/search?q=" + Uri.EscapeDataString(artist + " " + title) + "&limit=1";
+            var searchUrl = DeezerUrl + "/search?q=" + Uri.EscapeDataString(artist + " " + title) + "&limit=1";
             var searchJson = Http.Client.GetStringAsync(searchUrl).GetAwaiter().GetResult();
             var trackId = DeezerSearchId(searchJson);
             if (trackId <= 0) return (0f, "no-match", "nessun risultato di ricerca Deezer");
-            var trackUrl = "https://api.deezer.com/track/" + trackId;
+            var trackUrl = DeezerUrl + "/track/" + trackId;
             var trackJson = Http.Client.GetStringAsync(trackUrl).GetAwaiter().GetResult();
             var (bpm, status) = DeezerTrackBpmStatus(trackJson, artist, title);
             // "no-bpm": il match artista/titolo c'è ma Deezer non ha il BPM.

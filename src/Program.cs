@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using NAudio.Wave;
@@ -9,10 +10,14 @@ namespace LoopbackCapture
 {
     internal static class Program
     {
-        private const string Usage = "usage: LoopbackCapture <port> [dump.csv]";
+        private const string Usage = "usage: LoopbackCapture <port> [dump.csv] | LoopbackCapture --lookup [artist title]";
 
         private static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "--lookup" && (args.Length == 1 || args.Length == 3))
+            {
+                return Lookup(args);
+            }
             if (args.Length < 1 || args.Length > 2 || !int.TryParse(args[0], out int port) || port < 1 || port > 65535)
             {
                 Console.Error.WriteLine(Usage);
@@ -84,5 +89,26 @@ namespace LoopbackCapture
             }
         }
 
+        // Prints the track and the answers of both lookups with their statuses and reasons.
+        private static int Lookup(string[] args)
+        {
+            string? artist = args.Length == 3 ? args[1] : null;
+            string? title = args.Length == 3 ? args[2] : null;
+            if (artist == null)
+            {
+                (artist, title) = GenreMetadataProvider.ReadCurrentTrack();
+            }
+            if (artist == null || title == null)
+            {
+                Console.WriteLine("track: none playing");
+                return 1;
+            }
+            Console.WriteLine("track: " + artist + " - " + title);
+            (string? genre, string? detail, string itunesStatus, string itunesReason) = GenreMetadataProvider.LookupItunesDetailed(artist, title);
+            Console.WriteLine("itunes: " + itunesStatus + "; genre=" + genre + "; detail=" + detail + "; reason=" + itunesReason);
+            (float bpm, string deezerStatus, string deezerReason) = GenreMetadataProvider.LookupDeezerDetailed(artist, title);
+            Console.WriteLine("deezer: " + deezerStatus + "; bpm=" + bpm.ToString("F1", CultureInfo.InvariantCulture) + "; reason=" + deezerReason);
+            return 0;
+        }
     }
 }
