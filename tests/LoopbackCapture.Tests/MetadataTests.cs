@@ -70,14 +70,17 @@ namespace LoopbackCapture.Tests
 
             using Process program = Harness.Start("LoopbackCapture.dll", port.ToString(), ("MEDIA_SESSIONS", sessions),
                 ("ITUNES_URL", lookup.Url + "/itunes"), ("DEEZER_URL", lookup.Url + "/deezer"), ("LOOPBACK_WAV", null));
-            List<string> first = Harness.Receive(listener, packet => packet.Contains(";anchor=96.0"), 8000);
+            // GENR and DIAG are sent on their own beats, so both are awaited.
+            bool genre = false, anchor = false;
+            List<string> first = Harness.Receive(listener,
+                packet => (genre |= packet.Contains(";metadata;")) & (anchor |= packet.Contains(";anchor=96.0")), 8000);
             File.WriteAllText(sessions, "Playing\tMetallica\tEnter Sandman\n");
             List<string> second = Harness.Receive(listener, packet => packet.StartsWith("GENR:2;rock;"), 8000);
             program.Kill();
             program.WaitForExit();
 
             Assert.Contains("GENR:2;latin;1.000;metadata;detail=Reggaeton;latin=1.000;electronic=0.000;hiphop=0.000;rock=0.000;classical=0.000", first);
-            Assert.Matches(@"^DIAG:1;meta=ok;track=Daddy Yankee - Gasolina;itunes=ok;deezer=ok;onnx=off;bpm=0\.0;anchor=96\.0$", first[first.Count - 1]);
+            Assert.Contains("DIAG:1;meta=ok;track=Daddy Yankee - Gasolina;itunes=ok;deezer=ok;onnx=off;bpm=0.0;anchor=96.0", first);
             Assert.StartsWith("GENR:2;rock;1.000;metadata;detail=Metal;", second[second.Count - 1]);
         }
 
