@@ -58,8 +58,9 @@ namespace LoopbackCapture
                         {
                             sum += BitConverter.ToSingle(e.Buffer, frame + channel * sizeof(float));
                         }
-                        analyzer.AddSample(sum / channels);
-                        GenreSources.AddOnnxSample(sum / channels);
+                        float mono = sum / channels;
+                        analyzer.AddSample(mono);
+                        GenreSources.AddOnnxSample(mono);
                     }
                     analyzer.MarkData(now);
                 }

@@ -44,7 +44,8 @@ namespace Windows.Media.Control
         public IReadOnlyList<GlobalSystemMediaTransportControlsSession> GetSessions()
         {
             List<GlobalSystemMediaTransportControlsSession> sessions = new List<GlobalSystemMediaTransportControlsSession>();
-            for (int i = 0; i < ReadLines().Length; i++)
+            int count = ReadLines().Length;
+            for (int i = 0; i < count; i++)
             {
                 sessions.Add(new GlobalSystemMediaTransportControlsSession(i));
             }
