@@ -83,7 +83,7 @@ namespace LoopbackCapture
                     int labelIndex = Array.IndexOf(GenreOnnxProvider.Labels, label);
                     if (labelIndex >= 0)
                     {
-                        float[] probabilities = new float[5];
+                        float[] probabilities = new float[GenreOnnxProvider.Labels.Length];
                         probabilities[labelIndex] = 1f;
                         source = "metadata";
                         // The prediction carries a time 10 s after now, taken from the same tick
@@ -310,7 +310,7 @@ namespace LoopbackCapture
         private readonly double[] dynamics = new double[DynamicsSamples];
         private readonly double[] sortedDynamics = new double[DynamicsSamples];
         private readonly double[] features = new double[11];
-        private readonly double[] probabilities = new double[5];
+        private readonly double[] probabilities = new double[Labels.Length];
 
         private int write;
         private int filled;
@@ -559,8 +559,8 @@ namespace LoopbackCapture
             centroid += alpha * ((band > PowerEpsilon ? weighted / band : 0.0) - centroid);
             flatness += alpha * ((band > PowerEpsilon && bins > 0
                 ? Clamp(Math.Exp(logSum / bins) / (band / bins)) : 0.0) - flatness);
-            highRatio += alpha * ((total > 1e-20 ? high / total : 0.0) - highRatio);
-            lowRatio += alpha * ((total > 1e-20 ? low / total : 0.0) - lowRatio);
+            highRatio += alpha * ((total > PowerEpsilon ? high / total : 0.0) - highRatio);
+            lowRatio += alpha * ((total > PowerEpsilon ? low / total : 0.0) - lowRatio);
             spectrumReady = true;
             return mid;
         }
@@ -777,12 +777,12 @@ namespace LoopbackCapture
         {
             // Publishing is throttled to one packet per second. The first call always passes,
             // because lastPublishMs starts at 0 and now is a tick count well above 1000.
-            if (now - lastPublishMs < 1000) {
+            if (now - lastPublishMs < PublishMs) {
                 return;
             }
             lastPublishMs = now;
 
-            bool receivingNow = lastDataMs >= 0 && (now - lastDataMs) <= 1000L;
+            bool receivingNow = lastDataMs >= 0 && (now - lastDataMs) <= StaleMs;
 
             RhythmFeatures(bpm);
             // If folding found no usable tempo, the tempo scores and the dump use the BPM as
