@@ -269,6 +269,7 @@ namespace LoopbackCapture
         private const double PowerEpsilon = 1e-20;
         private const double RmsFloor = 1e-6;
         private const double ActiveRms = 1e-5;
+        private const double HopsPerSecond = 100.0;
         private const int PublishMs = 1000;
         private const int StaleMs = 1000;
         private static readonly double[] Bias = { -0.273, -0.119, -0.197, 0.018, 0.191 };
@@ -646,9 +647,9 @@ namespace LoopbackCapture
                 }
             }
 
-            // Density is peaks per 100 hops, again reusing BandMinHz as the count. The 0.01 floor
-            // avoids dividing by zero when no hops are stored.
-            density = peaks / Math.Max(0.01, shortCount / BandMinHz);
+            // Density is peaks per 100 hops, one second. The 0.01 floor avoids dividing by zero
+            // when no hops are stored.
+            density = peaks / Math.Max(0.01, shortCount / HopsPerSecond);
             // Regularity is 1 minus the coefficient of variation of the gaps between peaks. Evenly
             // spaced peaks give 1, and fewer than MinPeaks peaks give 0.
             regularity = peaks < MinPeaks || gaps == 0
@@ -696,10 +697,10 @@ namespace LoopbackCapture
             if (bpm < MinFoldBpm) {
                 return false;
             }
-            // A beat length is measured in hops, taking 100 hops as one second (BandMinHz is
-            // reused as that count). At 120 BPM a beat is 50 hops and a bar is 200, so the
-            // 1600-hop history holds 8 bars. At least 4 bars, 800 hops, are needed.
-            double beat = 60.0 / bpm * BandMinHz;
+            // A beat length is measured in hops, 100 of them a second. At 120 BPM a beat is 50 hops
+            // and a bar is 200, so the 1600-hop history holds 8 bars. At least 4 bars, 800 hops,
+            // are needed.
+            double beat = 60.0 / bpm * HopsPerSecond;
             double bar = beat * 4.0;
             int availableBars = (int)Math.Floor(rhythmCount / bar);
             if (availableBars < MinBars) {
