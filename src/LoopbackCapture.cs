@@ -831,19 +831,19 @@ namespace LoopbackCapture
                         features[2] = 0.0;
                         break;
                 }
-                double bias = Bias[label];
+                double score = Bias[label];
                 for (int j = 0; j < features.Length; j++) {
-                    bias += features[j] * Weights[label, j];
+                    score += features[j] * Weights[label, j];
                 }
                 // The extra Latin boost needs both a strong dembow score and a tempo score of at
                 // least 0.5. That means the effective BPM is inside 85-105 or no more than 7.5 BPM
                 // outside it.
                 if (label == 0 && dembow >= DembowGate && Tempo(effectiveBpm, LatinMinBpm, LatinMaxBpm) >= 0.5) {
-                    bias += DembowBonus;
+                    score += DembowBonus;
                 }
-                probabilities[label] = bias;
-                raw[label] = bias;
-                maximum = Math.Max(maximum, bias);
+                probabilities[label] = score;
+                raw[label] = score;
+                maximum = Math.Max(maximum, score);
             }
             double sum = 0.0;
             // Output is only allowed to lean towards a genre when capture is live, the last RMS
