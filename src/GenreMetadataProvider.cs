@@ -166,7 +166,7 @@ sealed class GenreMetadataProvider
     static string SanitizeTrack(string value)
     {
         if (string.IsNullOrEmpty(value)) return "";
-        var sb = new System.Text.StringBuilder(value.Length);
+        var sb = new StringBuilder(value.Length);
         foreach (var c in value)
             sb.Append(c is ';' or '=' or '\r' or '\n' ? ' ' : c);
         return sb.ToString().Trim();

@@ -1,4 +1,4 @@
-using Microsoft.ML.OnnxRuntime.Tensors;
+using System.Linq;
 
 namespace LoopbackCapture;
 
@@ -13,7 +13,7 @@ sealed class GenrePrediction
     /// <summary>
     /// Confidence is the highest probability, even when Label is "unknown".
     /// </summary>
-    internal float Confidence => System.Linq.Enumerable.Max(Probabilities);
+    internal float Confidence => Probabilities.Max();
 
     internal GenrePrediction(float[] probabilities, string source, long expires, string? detail = null)
     {

@@ -4,9 +4,6 @@ using System.Net.Sockets;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Text.Json;
-using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 
 namespace LoopbackCapture
 {
