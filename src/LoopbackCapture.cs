@@ -431,7 +431,7 @@ namespace LoopbackCapture
             }
             double best = 0.0;
             double bestBpm = 0.0;
-            for (int lag = (int)Math.Ceiling(6000.0 / 145.0); lag <= (int)(6000.0 / 70.0); lag++) {
+            for (int lag = (int)Math.Ceiling(60.0 * HopsPerSecond / 145.0); lag <= (int)(60.0 * HopsPerSecond / 70.0); lag++) {
                 double sum = 0.0;
                 for (int i = lag; i < rhythmCount; i++) {
                     int index = rhythmHead - rhythmCount + i + RhythmHops;
@@ -440,7 +440,7 @@ namespace LoopbackCapture
                 sum /= rhythmCount - lag;
                 if (sum > best) {
                     best = sum;
-                    bestBpm = 6000.0 / lag;
+                    bestBpm = 60.0 * HopsPerSecond / lag;
                 }
             }
             return bestBpm;
